@@ -91,8 +91,7 @@ public static class OfcNotifySmtpClient
             return (false);
         }
 
-        var cert = new X509Certificate2();
-        cert.Import(mailServerCert);
+        var cert = new X509Certificate2(mailServerCert);
 
         // Pinning compares the whole raw certificate, so a renewed relay certificate fails until
         // the file is replaced.

@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using libOfcNotifySmtpClient;
 using Xunit;
@@ -81,6 +83,21 @@ public class OfcNotifySmtpClientTests
         Assert.Empty(mails);
         Assert.Contains("Failed to send email", Send("a@example.com", null, "utf-8", 1, out mails));
         Assert.Empty(mails);
+    }
+
+    [Fact]
+    public void PinnedCertificateMustEqualTheFile()
+    {
+        var first = new X509Certificate2("first.der");
+        var chainErrors = SslPolicyErrors.RemoteCertificateChainErrors;
+        OfcNotifySmtpClient.mailServerCert = "first.der";
+        Assert.True(OfcNotifySmtpClient.ServerCertificateValidation(null, first, null, chainErrors));
+        Assert.False(OfcNotifySmtpClient.ServerCertificateValidation(null, new X509Certificate2("second.der"), null, SslPolicyErrors.None));
+        OfcNotifySmtpClient.mailServerCert = "missing.der";
+        Assert.False(OfcNotifySmtpClient.ServerCertificateValidation(null, first, null, SslPolicyErrors.None));
+        OfcNotifySmtpClient.mailServerCert = "";
+        Assert.True(OfcNotifySmtpClient.ServerCertificateValidation(null, first, null, SslPolicyErrors.None));
+        Assert.False(OfcNotifySmtpClient.ServerCertificateValidation(null, first, null, chainErrors));
     }
 }
 }
