@@ -8,6 +8,7 @@ using System.Text;
 using System.Security.Authentication;
 using libLogClient4Net;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace libOfcNotifySmtpClient
 {
@@ -18,10 +19,11 @@ namespace libOfcNotifySmtpClient
 public static class OfcNotifySmtpClient
 {
 	/// <summary>
-	/// Static so the validation callback can read it. Concurrent sends overwrite it, so one send
-	/// may be checked against another send's file.
+	/// Static so the validation callback can read it. Sends are serialized, so each send is
+	/// checked against its own file.
 	/// </summary>
 	public static string mailServerCert;
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static void SendMail(string mailServer, int mailPort, string esmtpName, string esmtpPwd, string subject, string sendFrom, string sendTo, string body, string attachment, string encoding, int enableSsl, string serverCert)
     {
         try
@@ -49,8 +51,8 @@ public static class OfcNotifySmtpClient
                 mailMessage.To.Add(mailAddress);
             }
             mailMessage.Body = body;
-            // Only the exact lowercase "iso-2022-jp" selects that encoding. Any other value,
-            // including "ISO-2022-JP", falls back to UTF-8.
+            // "iso-2022-jp" in any case selects that encoding. Any other value falls back to UTF-8.
+            encoding = encoding.ToLowerInvariant();
             mailMessage.BodyEncoding = encoding.Equals("iso-2022-jp") ? Encoding.GetEncoding("iso-2022-jp") : Encoding.UTF8;
             mailMessage.Subject = subject;
             mailMessage.SubjectEncoding = encoding.Equals("iso-2022-jp") ? Encoding.GetEncoding("iso-2022-jp") : Encoding.UTF8;

@@ -69,6 +69,7 @@ public class OfcNotifySmtpClientTests
 
     [Theory]
     [InlineData("iso-2022-jp", "charset=iso-2022-jp")]
+    [InlineData("ISO-2022-JP", "charset=iso-2022-jp")]
     [InlineData("utf-8", "charset=utf-8")]
     public void EncodingPicksTheCharset(string encoding, string charset)
     {
