@@ -61,12 +61,21 @@ public static class OfcNotifySmtpClient
             smtpClient.EnableSsl = Convert.ToBoolean(enableSsl);
             mailServerCert = serverCert;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            // This callback and the protocol setting are process-wide, so they also apply to every
-            // other TLS connection in the process.
+            // The protocol setting is process-wide and stays. The callback is process-wide too, so the
+            // one it replaces is put back after the send.
+            var previousCallback = ServicePointManager.ServerCertificateValidationCallback;
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ServerCertificateValidation);
             smtpClient.Credentials = new NetworkCredential(esmtpName, esmtpPwd);
-            smtpClient.Send(mailMessage);
-            mailMessage.Dispose();
+            try
+            {
+                smtpClient.Send(mailMessage);
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = previousCallback;
+                mailMessage.Dispose();
+                smtpClient.Dispose();
+            }
 	        OfcDbg.DLOGEX(5, "-OfcNotifySmtpClient-", OfcDbg.GetCallerInfo(), "Email sent successfully");            
         }
         catch (Exception e)
