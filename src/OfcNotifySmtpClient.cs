@@ -40,7 +40,7 @@ public static class OfcNotifySmtpClient
             if (!sendToAddresses.Any())
             {
                 throw new FormatException("sendTo contains no email address");
-            };
+            }
 
             MailMessage mailMessage = new MailMessage()
             {
